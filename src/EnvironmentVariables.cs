@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+
+
+namespace cydevik.Tools.PataxWrapper
+{
+	internal static class EnvironmentVariables
+	{
+		private const string LastConfLocationEnvName = "PataxWrapper:LastUsedConfigurationLocation";
+		private const string ShowTrayIconOverrideName = "PataxWrapper:ShowTrayIcon";
+
+
+		/// <summary>
+		///    Option to override Visibility of system tray in Windows.
+		/// </summary>
+		public static int? ShowPataxTrayIcon
+		{
+			get
+			{
+				var nullableValue = Environment.GetEnvironmentVariable(ShowTrayIconOverrideName);
+				if (string.IsNullOrWhiteSpace(nullableValue))
+					return default(int?);
+
+				if (short.TryParse(nullableValue, out var result))
+					return result;
+				return default(int?);
+			}
+			set => Environment.SetEnvironmentVariable(ShowTrayIconOverrideName,
+				value.ToString(),
+				EnvironmentVariableTarget.User);
+		}
+
+		public static string LastStartConfigurationLocation
+		{
+			get
+			{
+				var envValue = Environment.GetEnvironmentVariable(LastConfLocationEnvName, EnvironmentVariableTarget.User);
+				return !string.IsNullOrWhiteSpace(envValue) && File.Exists(envValue) ? envValue : null;
+			}
+			set => Environment.SetEnvironmentVariable(LastConfLocationEnvName, value, EnvironmentVariableTarget.User);
+		}
+	}
+}
