@@ -35,9 +35,8 @@ namespace cydevik.Tools.PataxWrapper.Dtos
 
 		public static DetectedPatient? FromPataxLine(string line)
 		{
-			// Split on '=' keeps only the first two parts, so any '=' inside the data cuts off the
-			// rest of the line.
-			var keyValueArr = line.Split('=');
+			// Splits at the first '=' only, so an '=' inside the data stays.
+			var keyValueArr = line.Split(new[] { '=' }, 2);
 			var keyValueSplit = keyValueArr[0];
 			if (keyValueSplit != "PatientOpened")
 				return null;
@@ -45,8 +44,7 @@ namespace cydevik.Tools.PataxWrapper.Dtos
 			// Needs at least 14 fields; fewer throws IndexOutOfRangeException.
 			var metaDataSplit = keyValueArr[1].Split(';');
 
-			// Empty dates become default(DateTime), not null; dates use yyyyMMdd, e.g. "19800131"
-			// is 31 Jan 1980.
+			// Empty dates are null; dates use yyyyMMdd, e.g. "19800131" is 31 Jan 1980.
 			var det = new DetectedPatient()
 			{
 				PataxLine = line,
@@ -55,11 +53,11 @@ namespace cydevik.Tools.PataxWrapper.Dtos
 				Vorname = PataxStringDecode(metaDataSplit[2]),
 				Titel = PataxStringDecode(metaDataSplit[3]),
 				Namenszusatz = PataxStringDecode(metaDataSplit[4]),
-				Geburtsdatum = PataxStringDecode(metaDataSplit[5]) != "" ? DateTime.ParseExact(metaDataSplit[5],"yyyyMMdd", CultureInfo.InvariantCulture) : default(DateTime),
+				Geburtsdatum = PataxStringDecode(metaDataSplit[5]) != "" ? DateTime.ParseExact(metaDataSplit[5],"yyyyMMdd", CultureInfo.InvariantCulture) : null,
 				IkNummer = PataxStringDecode(metaDataSplit[6]),
 				VNr = PataxStringDecode(metaDataSplit[7]),
 				Geschlecht = PataxStringDecode(metaDataSplit[8]),
-				EinlesedatumEGk = PataxStringDecode(metaDataSplit[9]) != "" ? DateTime.ParseExact(metaDataSplit[9],"yyyyMMdd", CultureInfo.InvariantCulture) : default(DateTime),
+				EinlesedatumEGk = PataxStringDecode(metaDataSplit[9]) != "" ? DateTime.ParseExact(metaDataSplit[9],"yyyyMMdd", CultureInfo.InvariantCulture) : null,
 				StraßeMitHausNr = PataxStringDecode(metaDataSplit[10]),
 				Plz = PataxStringDecode(metaDataSplit[11]),
 				Ort = PataxStringDecode(metaDataSplit[12]),
