@@ -115,6 +115,8 @@ namespace cydevik.Tools.PataxWrapper
 			catch(Exception e)
 			{
 				Log.Error(e, "pataxwrapper stopped");
+				// mre.Set() below lets Main return before the exception ends the process: keep the failure in the exit code.
+				Environment.ExitCode = 1;
 				throw;
 			}
 			finally

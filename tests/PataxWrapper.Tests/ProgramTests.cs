@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace cydevik.Tools.PataxWrapper.Tests
@@ -38,6 +39,18 @@ namespace cydevik.Tools.PataxWrapper.Tests
 			program.Send(new { Action = "terminate" });
 			Assert.Equal(0, program.WaitForExit());
 			Assert.True(ProgramProcess.NoneRunning("patax"), "patax is still running");
+		}
+
+		[Theory]
+		[InlineData("{\"Action\":\"restart\"}")]
+		[InlineData("{\"Action\":\"start\",\"Parameter\":{\"PvsConnectParams\":\"-engine=patronus\"}}")]
+		public void UnknownActionOrUnsupportedEngine_EndsTheProgramWithAnError(string action)
+		{
+			using var program = new ProgramProcess();
+
+			program.Send(JObject.Parse(action));
+
+			Assert.NotEqual(0, program.WaitForExit());
 		}
 	}
 }
