@@ -16,6 +16,8 @@ namespace cydevik.Tools.PataxWrapper
 	public static class Program
 	{
 		private const StringComparison OrdinalIgnoreCase = StringComparison.OrdinalIgnoreCase;
+		// kept for the program's life: the native side calls it on Ctrl+C, close, logoff and shutdown
+		private static NativeMethods.CtrlTypeEventHandler _ctrlTypeEventHandler;
 
 		static void Main()
 		{
@@ -42,6 +44,14 @@ namespace cydevik.Tools.PataxWrapper
 				Console.InputEncoding = encoding;
 				Console.OutputEncoding = encoding;
 				IDetectionEngine patax = null;
+				_ctrlTypeEventHandler = ctrlType =>
+				{
+					Log.Information("received console control event {CtrlType}: stop and exit", ctrlType);
+					patax?.Stop();
+					mre.Set();
+					return true;
+				};
+				NativeMethods.SetConsoleCtrlHandler(_ctrlTypeEventHandler, true);
 				Log.Debug("wait for data on std in. use {ConsoleEncoding} for std in/out encoding. IsInputRedirected={IsRedirected}", encoding.EncodingName, Console.IsInputRedirected);
 
 				while(!terminate && (msg = Console.In.ReadLine()) is not null)

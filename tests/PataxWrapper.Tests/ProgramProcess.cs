@@ -76,14 +76,16 @@ namespace cydevik.Tools.PataxWrapper.Tests
 		}
 
 		/// <summary>
-		/// A killed stand-in is listed until it is reaped, so this waits a little for none to be left.
+		/// Stand-ins start and end a moment after the program acts (a killed one is listed until it is reaped).
 		/// </summary>
-		public static bool NoneRunning(string processName)
+		public static bool Eventually(Func<bool> condition)
 		{
-			for (var i = 0; i < 50 && Process.GetProcessesByName(processName).Any(); i++)
+			for (var i = 0; i < 100 && !condition(); i++)
 				Thread.Sleep(100);
-			return !Process.GetProcessesByName(processName).Any();
+			return condition();
 		}
+
+		public static bool IsRunning(string processName) => Process.GetProcessesByName(processName).Any();
 
 		public void Dispose()
 		{

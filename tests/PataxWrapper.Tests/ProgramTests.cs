@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -38,7 +39,20 @@ namespace cydevik.Tools.PataxWrapper.Tests
 
 			program.Send(new { Action = "terminate" });
 			Assert.Equal(0, program.WaitForExit());
-			Assert.True(ProgramProcess.NoneRunning("patax"), "patax is still running");
+			Assert.True(ProgramProcess.Eventually(() => !ProgramProcess.IsRunning("patax")), "patax is still running");
+		}
+
+		[Fact]
+		public void ShutdownSignal_StopsPatax_AndEndsTheProgram()
+		{
+			using var program = new ProgramProcess();
+			program.Send(ProgramProcess.StartAction("-engine=patax", Path.GetTempFileName()));
+			Assert.True(ProgramProcess.Eventually(() => ProgramProcess.IsRunning("patax")), "patax did not start");
+
+			Process.Start("kill", "-TERM " + program.Process.Id).WaitForExit();
+
+			program.WaitForExit();
+			Assert.True(ProgramProcess.Eventually(() => !ProgramProcess.IsRunning("patax")), "patax is still running");
 		}
 
 		[Theory]
