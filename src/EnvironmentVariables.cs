@@ -8,6 +8,7 @@ namespace cydevik.Tools.PataxWrapper
 	{
 		private const string LastConfLocationEnvName = "PataxWrapper:LastUsedConfigurationLocation";
 		private const string ShowTrayIconOverrideName = "PataxWrapper:ShowTrayIcon";
+		private const string PataxPlusArchiveUrlName = "PataxWrapper:PataxPlusArchiveUrl";
 
 
 		/// <summary>
@@ -28,6 +29,18 @@ namespace cydevik.Tools.PataxWrapper
 			set => Environment.SetEnvironmentVariable(ShowTrayIconOverrideName,
 				value.ToString(),
 				EnvironmentVariableTarget.User);
+		}
+
+		/// <summary>
+		///    Option to download the PataxPlus client from another address than the vendor's.
+		/// </summary>
+		public static string PataxPlusArchiveUrl
+		{
+			get
+			{
+				var value = Environment.GetEnvironmentVariable(PataxPlusArchiveUrlName);
+				return string.IsNullOrWhiteSpace(value) ? null : value;
+			}
 		}
 
 		public static string LastStartConfigurationLocation

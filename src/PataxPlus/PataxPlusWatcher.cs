@@ -42,7 +42,7 @@ namespace cydevik.Tools.PataxWrapper.PataxPlus
 			if (!ppDirectory.Exists || ppDirectory.IsEmpty())
 			{
 				ppDirectory.Create();
-				DownloadAndExtract(RemoteArchiveUrl, ppDirectory.FullName, _logger);
+				DownloadAndExtract(EnvironmentVariables.PataxPlusArchiveUrl ?? RemoteArchiveUrl, ppDirectory.FullName, _logger);
 			}
 
 			var allFiles = _possibleAppNames

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -86,6 +87,15 @@ namespace cydevik.Tools.PataxWrapper.Tests
 		}
 
 		public static bool IsRunning(string processName) => Process.GetProcessesByName(processName).Any();
+
+		/// <summary>
+		/// Mono lists managed processes as mono-sgen, so a managed stand-in is found by its command line.
+		/// </summary>
+		public static bool IsCommandRunning(string part) => Directory.GetDirectories("/proc").Any(process =>
+		{
+			try { return File.ReadAllText(Path.Combine(process, "cmdline")).Contains(part); }
+			catch (IOException) { return false; }
+		});
 
 		public void Dispose()
 		{

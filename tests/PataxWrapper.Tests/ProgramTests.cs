@@ -1,7 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -53,6 +57,42 @@ namespace cydevik.Tools.PataxWrapper.Tests
 
 			program.WaitForExit();
 			Assert.True(ProgramProcess.Eventually(() => !ProgramProcess.IsRunning("patax")), "patax is still running");
+		}
+
+		[Fact]
+		public void PataxPlus_DownloadsAndStartsTheClient_ReportsPatients_AndTerminates()
+		{
+			var dataHome = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+			var archive = dataHome + ".zip";
+			using (var zip = ZipFile.Open(archive, ZipArchiveMode.Create))
+				zip.CreateEntryFromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PataxPlusClient.exe"), "PataxPlusClient.exe");
+			var freePort = new TcpListener(IPAddress.Loopback, 0);
+			freePort.Start();
+			var port = ((IPEndPoint)freePort.LocalEndpoint).Port;
+			freePort.Stop();
+			using var updateServer = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+			updateServer.Start();
+			updateServer.BeginGetContext(request =>
+			{
+				var response = updateServer.EndGetContext(request).Response;
+				var content = File.ReadAllBytes(archive);
+				response.OutputStream.Write(content, 0, content.Length);
+				response.Close();
+			}, null);
+			var communicationFile = Path.GetTempFileName();
+			using var program = new ProgramProcess(("XDG_DATA_HOME", dataHome), ("PataxWrapper:PataxPlusArchiveUrl", $"http://127.0.0.1:{port}/updates/patax-plus-client.zip"));
+
+			program.Send(ProgramProcess.StartAction("-engine=pataxplus", communicationFile));
+
+			var client = Path.Combine(dataHome, "PataxPlus", "PataxPlusClient.exe");
+			Assert.True(ProgramProcess.Eventually(() => ProgramProcess.IsCommandRunning(client)), "the client does not run");
+			Thread.Sleep(1000); // the program starts watching just after the client
+			WritePatients(communicationFile, "PatientOpened=3;Lang;Ida;;;19600101;109500969;C111222333;W;20240104;Gasse 4;80331;München;1");
+			Assert.Equal("München", (string)program.ReadPatient()["Ort"]);
+
+			program.Send(new { Action = "terminate" });
+			Assert.Equal(0, program.WaitForExit());
+			Assert.True(ProgramProcess.Eventually(() => !ProgramProcess.IsCommandRunning(client)), "the client is still running");
 		}
 
 		[Theory]
