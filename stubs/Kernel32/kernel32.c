@@ -66,14 +66,10 @@ static void *dispatch_signals(void *unused)
 	return unused;
 }
 
+/* The program only adds its handler: add is not read. */
 int SetConsoleCtrlHandler(ctrl_handler new_handler, int add)
 {
-	if (!add)
-	{
-		if (handler == new_handler)
-			handler = NULL;
-		return 1;
-	}
+	(void)add;
 	if (signal_pipe[0] < 0)
 	{
 		pthread_t thread;
