@@ -72,17 +72,28 @@ namespace cydevik.Tools.PataxWrapper.PataxPlus
 
 			using(var web = new WebClient())
 			{
-				web.DownloadFile(remoteArchiveUrl, tmpFile);
-
-				using(var archive = ZipFile.OpenRead(tmpFile))
+				try
 				{
-					logger.Debug("start extraction");
-					archive.ExtractToDirectory(targetDirectory);
-					logger.Debug("finish extraction");
-				}
+					web.DownloadFile(remoteArchiveUrl, tmpFile);
 
-				File.Delete(tmpFile);
-				logger.Debug("Deleted tmp file");
+					using(var archive = ZipFile.OpenRead(tmpFile))
+					{
+						logger.Debug("start extraction");
+						archive.ExtractToDirectory(targetDirectory);
+						logger.Debug("finish extraction");
+					}
+				}
+				catch
+				{
+					// a partly extracted client would keep the next start from downloading it again
+					Directory.Delete(targetDirectory, true);
+					throw;
+				}
+				finally
+				{
+					File.Delete(tmpFile);
+					logger.Debug("Deleted tmp file");
+				}
 			}
 		}
 		private static void StartWatcher(string fullName, TextWriter target, ILogger logger)
