@@ -87,6 +87,8 @@ namespace cydevik.Tools.PataxWrapper
 
 							var engine = GetEngineFromConnectionParameters(args.PvsConnectParams);
 							Log.Debug("received startup action for engine {EngineName}", engine);
+							// stop the engine of an earlier start before this one replaces it
+							patax?.Stop();
 
 							switch (engine)
 							{
