@@ -36,7 +36,7 @@ namespace cydevik.Tools.PataxWrapper.Handlers
 					timeOutCounter++;
 				}
 
-				if (timeOutCounter >= 50)
+				if (pataxStarters.Length > 0)
 					throw new System.Exception("pataxStarter taking too long to close on StartPataxWithParameters");
 
 				var fullname = GetPataxFullName();
