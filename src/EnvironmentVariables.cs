@@ -18,7 +18,8 @@ namespace cydevik.Tools.PataxWrapper
 		{
 			get
 			{
-				var nullableValue = Environment.GetEnvironmentVariable(ShowTrayIconOverrideName);
+				var nullableValue = Environment.GetEnvironmentVariable(ShowTrayIconOverrideName, EnvironmentVariableTarget.User)
+					?? Environment.GetEnvironmentVariable(ShowTrayIconOverrideName);
 				if (string.IsNullOrWhiteSpace(nullableValue))
 					return default(int?);
 
