@@ -37,8 +37,8 @@ namespace cydevik.Tools.PataxWrapper.Dtos
 		{
 			// Splits at the first '=' only, so an '=' inside the data stays.
 			var keyValueArr = line.Split(new[] { '=' }, 2);
-			var keyValueSplit = keyValueArr[0];
-			if (keyValueSplit != "PatientOpened")
+			var key = keyValueArr[0];
+			if (key != "PatientOpened")
 				return null;
 
 			// Needs at least 14 fields; fewer throws IndexOutOfRangeException.
@@ -72,10 +72,10 @@ namespace cydevik.Tools.PataxWrapper.Dtos
 		/// </summary>
 		public static string PataxStringDecode(string encodedString)
 		{
-			var deocdeString = encodedString.Replace("^~^", ";");
-			deocdeString = deocdeString.Replace("^#^", ",");
-			deocdeString = deocdeString.Replace("^~n^", Environment.NewLine);
-			return deocdeString;
+			var decodedString = encodedString.Replace("^~^", ";");
+			decodedString = decodedString.Replace("^#^", ",");
+			decodedString = decodedString.Replace("^~n^", Environment.NewLine);
+			return decodedString;
 		}
 	}
 }
