@@ -37,7 +37,7 @@ namespace cydevik.Tools.PataxWrapper.Handlers
 				}
 
 				if (pataxStarters.Length > 0)
-					throw new System.Exception("pataxStarter taking too long to close on StartPataxWithParameters");
+					throw new Exception("pataxStarter taking too long to close on StartPataxWithParameters");
 
 				var fullname = GetPataxFullName();
 
@@ -45,7 +45,7 @@ namespace cydevik.Tools.PataxWrapper.Handlers
 
 				// Arguments are one string with no escaping; a value holding a quote or a space
 				// outside the quoted parts splits the command line.
-				var process = new System.Diagnostics.Process
+				var process = new Process
 				{
 					StartInfo =
 					{
