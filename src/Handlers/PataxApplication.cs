@@ -74,10 +74,10 @@ namespace cydevik.Tools.PataxWrapper.Handlers
 		{
 			// Get the pataxStarter from the directory of the currently executing assembly
 
-			var pataxAssembly = Assembly.GetExecutingAssembly();
-			var pataxAssemblyFile = new FileInfo(pataxAssembly.Location);
+			var executingAssembly = Assembly.GetExecutingAssembly();
+			var executingAssemblyFile = new FileInfo(executingAssembly.Location);
 
-			var parentDirectory = pataxAssemblyFile.Directory ?? throw new DirectoryNotFoundException("unable to find directory of executing assembly");
+			var parentDirectory = executingAssemblyFile.Directory ?? throw new DirectoryNotFoundException("unable to find directory of executing assembly");
 
 			var defaultPath = Path.Combine(parentDirectory.FullName, "PataxExe", "pataxStarter.exe");
 			if (File.Exists(defaultPath))
@@ -105,18 +105,18 @@ namespace cydevik.Tools.PataxWrapper.Handlers
 
 			foreach (var process in allMatchingProcesses)
 			{
-				var someTest = false;
+				var isInCurrentSession = false;
 				try
 				{
 					// Reading SessionId can throw once the process has exited, so such processes
 					// are skipped.
-					someTest = process.SessionId == currentSessionId;
+					isInCurrentSession = process.SessionId == currentSessionId;
 				}
 				catch // process might be exited already
 				{
-					someTest = false;
+					isInCurrentSession = false;
 				}
-				if (someTest)
+				if (isInCurrentSession)
 					matchingProcessesForCurrentUser.Add(process);
 				else
 					process.Dispose();
@@ -148,8 +148,8 @@ namespace cydevik.Tools.PataxWrapper.Handlers
 			}
 
 			nativeInstancesInCurrentSession = GetCurrentUserProcesses("patax").ToList();
-			var enumeration = nativeInstancesInCurrentSession.Select(p => $"{p.Id} (p.SessionId: {p.SessionId})").ToArray();
-			Log.Debug("plan to kill these instances {@instances}", enumeration);
+			var instanceDescriptions = nativeInstancesInCurrentSession.Select(p => $"{p.Id} (p.SessionId: {p.SessionId})").ToArray();
+			Log.Debug("plan to kill these instances {@instances}", instanceDescriptions);
 
 			foreach (var process in nativeInstancesInCurrentSession)
 			{
