@@ -37,8 +37,7 @@ namespace cydevik.Tools.PataxWrapper.PataxPlus
 
 		public Task Start()
 		{
-			var myPataxDir = GetExpectedPataxPlusDirectory();
-			var ppDirectory = new DirectoryInfo(myPataxDir);
+			var ppDirectory = new DirectoryInfo(GetExpectedPataxPlusDirectory());
 			if (!ppDirectory.Exists || ppDirectory.IsEmpty())
 			{
 				ppDirectory.Create();
@@ -111,8 +110,7 @@ namespace cydevik.Tools.PataxWrapper.PataxPlus
 		private static string GetExpectedPataxPlusDirectory()
 		{
 			var appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-			var myPataxDir = Path.Combine(appData, "PataxPlus");
-			return myPataxDir;
+			return Path.Combine(appData, "PataxPlus");
 		}
 
 
