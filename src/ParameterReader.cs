@@ -10,12 +10,12 @@ namespace cydevik.Tools.PataxWrapper
 		{
 			try
 			{
-				var decodedFileContent = Convert.FromBase64String(encodedValue);
-				return Encoding.UTF8.GetString(decodedFileContent);
+				var decodedBytes = Convert.FromBase64String(encodedValue);
+				return Encoding.UTF8.GetString(decodedBytes);
 			}
-			catch(FormatException handleE)
+			catch(FormatException ex)
 			{
-				Serilog.Log.Error(handleE, "failed to decode base64 string: {Value}", encodedValue);
+				Serilog.Log.Error(ex, "failed to decode base64 string: {Value}", encodedValue);
 				return null;
 			}
 		}
