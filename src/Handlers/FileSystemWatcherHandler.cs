@@ -46,13 +46,13 @@ namespace cydevik.Tools.PataxWrapper.Handlers
 		public void RaiseDetectedPatientEvent()
 		{
 			var lines = new List<string>();
-			using(var stream = new StreamReader(DataExchangeFile.FullName, Encoding.GetEncoding(1252)))
+			using(var reader = new StreamReader(DataExchangeFile.FullName, Encoding.GetEncoding(1252)))
 			{
-				string line = stream.ReadLine();
+				string line = reader.ReadLine();
 				while(line != null)
 				{
 					lines.Add(line);
-					line = stream.ReadLine();
+					line = reader.ReadLine();
 				}
 			}
 
