@@ -45,7 +45,7 @@ namespace cydevik.Tools.PataxWrapper.Dtos
 			var metaDataSplit = keyValueArr[1].Split(';');
 
 			// Empty dates are null; dates use yyyyMMdd, e.g. "19800131" is 31 Jan 1980.
-			var det = new DetectedPatient()
+			return new DetectedPatient()
 			{
 				PataxLine = line,
 				Zahl = PataxStringDecode(metaDataSplit[0]),
@@ -63,8 +63,6 @@ namespace cydevik.Tools.PataxWrapper.Dtos
 				Ort = PataxStringDecode(metaDataSplit[12]),
 				VStatus = PataxStringDecode(metaDataSplit[13])
 			};
-
-			return det;
 		}
 
 		/// <summary>

@@ -58,8 +58,7 @@ namespace cydevik.Tools.PataxWrapper.Handlers
 			var fileContent = File.ReadAllText(envValue);
 			var jToken = JObject.Parse(fileContent);
 
-			var watcherInvocationArguments = jToken.ToObject<WatcherInvocationArguments>();
-			return watcherInvocationArguments;
+			return jToken.ToObject<WatcherInvocationArguments>();
 		}
 
 		public void SaveHostInvocationArguments(WatcherInvocationArguments invocationArguments)
