@@ -18,7 +18,7 @@ namespace cydevik.Tools.PataxWrapper.PataxWatchers
 		protected void StartWatcher(string fullName, TextWriter target, ILogger logger)
 		{
 			logger.Debug("[{Mode}]start watching of file {FullName}", Mode, fullName);
-			var fileSystemWatcherHandler = new Handlers.FileSystemWatcherHandler(fullName);
+			var fileSystemWatcherHandler = new FileSystemWatcherHandler(fullName);
 			fileSystemWatcherHandler.PatientChangeDetected += (sender, patient) =>
 			{
 				logger.Information("[{Mode}] Patient erkannt: {PataxLine}", Mode, patient.PataxLine);
