@@ -19,6 +19,8 @@ namespace cydevik.Tools.PataxWrapper.Tests
 	internal sealed class ProgramProcess : IDisposable
 	{
 		private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
+		// Now and then Mono's shutdown waits about 30 s for an idle thread pool worker before the process ends.
+		private static readonly TimeSpan ExitTimeout = TimeSpan.FromSeconds(45);
 		private readonly BlockingCollection<string> _errorLines = new BlockingCollection<string>();
 
 		public ProgramProcess(params (string Name, string Value)[] environment)
@@ -72,7 +74,7 @@ namespace cydevik.Tools.PataxWrapper.Tests
 
 		public int WaitForExit()
 		{
-			Assert.True(Process.WaitForExit((int)Timeout.TotalMilliseconds), "the program did not exit");
+			Assert.True(Process.WaitForExit((int)ExitTimeout.TotalMilliseconds), "the program did not exit");
 			return Process.ExitCode;
 		}
 
