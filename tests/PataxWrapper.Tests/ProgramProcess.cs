@@ -19,8 +19,9 @@ namespace cydevik.Tools.PataxWrapper.Tests
 	internal sealed class ProgramProcess : IDisposable
 	{
 		private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
-		// Now and then Mono's shutdown waits about 30 s for an idle thread pool worker before the process ends.
-		private static readonly TimeSpan ExitTimeout = TimeSpan.FromSeconds(45);
+		// Now and then Mono's shutdown waits for a thread pool worker that has just taken work until it
+		// has idled out, 5 to 60 s, before the process ends.
+		private static readonly TimeSpan ExitTimeout = TimeSpan.FromSeconds(70);
 		private readonly BlockingCollection<string> _errorLines = new BlockingCollection<string>();
 
 		public ProgramProcess(params (string Name, string Value)[] environment)
